@@ -302,6 +302,7 @@ namespace EVVETIA
                             JSONObject jsonRoot = new JSONObject();
                             jsonRoot.AddField("result_message", "Unknow Error");
                             jsonRoot.AddField("result_code", 1);
+                            writer.WriteLine(jsonRoot.ToString());
                         }
                     }
                     catch (IOException ex)
