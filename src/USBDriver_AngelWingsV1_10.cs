@@ -380,6 +380,8 @@ namespace EVVETIA
             }
             catch {
                 isConnect = false;
+                // Ends a Take that Run is blocked in, so Run returns too.
+                sensorData.CompleteAdding();
             }
             
 

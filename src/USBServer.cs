@@ -264,7 +264,11 @@ namespace EVVETIA
 
                     try
                     {
-                        NetworkStream stream = new NetworkStream(socket);
+                        NetworkStream stream;
+                        lock (socket)
+                        {
+                            stream = new NetworkStream(socket);
+                        }
                         StreamReader reader = new StreamReader(stream);
                         StreamWriter writer = new StreamWriter(stream);
 
@@ -324,29 +328,42 @@ namespace EVVETIA
         /// </summary>
         private bool IsSocketConnected(Socket client)
         {
-            bool part1 = true;
-            bool originalBlockingState = client.Blocking;
-            try
+            // Both client threads probe the same sockets. The lock keeps this probe, which turns
+            // blocking off for a moment, apart from the other thread's NetworkStream, which needs
+            // it on; a socket the other thread closed meanwhile counts as disconnected.
+            lock (client)
             {
-                byte[] tmp = new byte[1];
-                client.Blocking = false;
-                client.Send(tmp, 0, SocketFlags.None);
-                part1 = true;
+                try
+                {
+                    bool part1 = true;
+                    bool originalBlockingState = client.Blocking;
+                    try
+                    {
+                        byte[] tmp = new byte[1];
+                        client.Blocking = false;
+                        client.Send(tmp, 0, SocketFlags.None);
+                        part1 = true;
+                    }
+                    catch (SocketException e)
+                    {
+                        // 产生 10035 == WouldBlock 僅為 Warring 並非 Error
+                        // 因為 non-blocking 在傳送端會有緩衝區的problem，尚未傳送完畢則會產生此消息 , 因此這邊將實做 if 判斷式判定為伺服器端尚有連接
+                        if (e.NativeErrorCode.Equals(10035))
+                            part1 = true;
+                        else
+                            part1 = false;
+                    }
+                    finally
+                    {
+                        client.Blocking = originalBlockingState;
+                    }
+                    return part1;
+                }
+                catch (ObjectDisposedException)
+                {
+                    return false;
+                }
             }
-            catch (SocketException e)
-            {
-                // 产生 10035 == WouldBlock 僅為 Warring 並非 Error
-                // 因為 non-blocking 在傳送端會有緩衝區的problem，尚未傳送完畢則會產生此消息 , 因此這邊將實做 if 判斷式判定為伺服器端尚有連接
-                if (e.NativeErrorCode.Equals(10035))
-                    part1 = true;
-                else
-                    part1 = false;
-            }
-            finally
-            {
-                client.Blocking = originalBlockingState;
-            }
-            return part1;
         }
 
         /// <summary>
