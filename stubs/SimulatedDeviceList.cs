@@ -32,14 +32,22 @@ namespace EVVETIA.Stubs
         {
             lock (devices)
             {
+                Unplug();
+                devices.Add(receiver);
+            }
+            RaiseChanged();
+        }
+
+        public void Unplug()
+        {
+            lock (devices)
+            {
                 foreach (SimulatedReceiver old in devices)
                 {
                     old.Unplug();
                 }
                 devices.Clear();
-                devices.Add(receiver);
             }
-            RaiseChanged();
         }
 
         public override IEnumerable<Device> GetAllDevices()

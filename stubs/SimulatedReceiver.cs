@@ -99,16 +99,15 @@ namespace EVVETIA.Stubs
             lock (this)
             {
                 plugged = false;
-                Monitor.PulseAll(this);
             }
         }
 
         internal int Read(byte[] buffer, int offset, int count, int timeout)
         {
-            lock (this)
+            DateTime deadline = DateTime.UtcNow.AddMilliseconds(timeout < 0 ? int.MaxValue : timeout);
+            while (true)
             {
-                DateTime deadline = DateTime.UtcNow.AddMilliseconds(timeout < 0 ? int.MaxValue : timeout);
-                while (true)
+                lock (this)
                 {
                     if (!plugged)
                     {
@@ -121,12 +120,12 @@ namespace EVVETIA.Stubs
                         Array.Copy(report, 0, buffer, offset, n);
                         return n;
                     }
-                    if (DateTime.UtcNow >= deadline)
-                    {
-                        throw new TimeoutException("Stand-in receiver: read timed out.");
-                    }
-                    Monitor.Wait(this, 5);
                 }
+                if (DateTime.UtcNow >= deadline)
+                {
+                    throw new TimeoutException("Stand-in receiver: read timed out.");
+                }
+                Thread.Sleep(2);
             }
         }
 
@@ -204,7 +203,6 @@ namespace EVVETIA.Stubs
                 {
                     Reply("ERROR");
                 }
-                Monitor.PulseAll(this);
             }
         }
 
