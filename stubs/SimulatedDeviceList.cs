@@ -11,7 +11,7 @@ namespace EVVETIA.Stubs
 {
     public class SimulatedDeviceList : DeviceList
     {
-        readonly List<Device> devices = new List<Device>();
+        readonly List<SimulatedReceiver> devices = new List<SimulatedReceiver>();
 
         /// <summary>
         /// Makes a new list DeviceList.Local. HidSharp gives Local no setter, so its backing field
@@ -35,7 +35,6 @@ namespace EVVETIA.Stubs
                 Unplug();
                 devices.Add(receiver);
             }
-            RaiseChanged();
         }
 
         public void Unplug()

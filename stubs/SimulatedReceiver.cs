@@ -28,6 +28,11 @@ namespace EVVETIA.Stubs
 
         readonly bool v1_10;
         readonly int reportLength;
+        /// <summary>
+        /// Where a report holds its payload length and where the payload starts.
+        /// </summary>
+        readonly int lengthAt;
+        readonly int payloadAt;
         readonly string sensorName;
         readonly IList<float[]> readings;
         readonly Queue<byte[]> reports = new Queue<byte[]>();
@@ -54,6 +59,8 @@ namespace EVVETIA.Stubs
         {
             this.v1_10 = v1_10;
             reportLength = v1_10 ? 33 : 65;
+            lengthAt = v1_10 ? 1 : 64;
+            payloadAt = v1_10 ? 2 : 1;
             sensorName = v1_10 ? "AGUI" : "OBVALOR Angel Wings";
             paired = streaming;
             this.streaming = streaming;
@@ -159,9 +166,9 @@ namespace EVVETIA.Stubs
                 {
                     throw new IOException("Stand-in receiver: unplugged.");
                 }
-                int length = v1_10 ? buffer[offset + 1] : buffer[offset + 64];
+                int length = buffer[offset + lengthAt];
                 byte[] payload = new byte[length];
-                Array.Copy(buffer, offset + (v1_10 ? 2 : 1), payload, 0, length);
+                Array.Copy(buffer, offset + payloadAt, payload, 0, length);
 
                 if (payload.SequenceEqual(StartFrame))
                 {
@@ -221,8 +228,8 @@ namespace EVVETIA.Stubs
             {
                 int length = Math.Min(most, data.Length - start);
                 byte[] report = new byte[reportLength];
-                Array.Copy(data, start, report, v1_10 ? 2 : 1, length);
-                report[v1_10 ? 1 : 64] = (byte)length;
+                Array.Copy(data, start, report, payloadAt, length);
+                report[lengthAt] = (byte)length;
                 reports.Enqueue(report);
             }
         }

@@ -27,7 +27,7 @@ namespace EVVETIA.Tests
         static void AssertFromReadings(JObject device)
         {
             Assert.Contains(Readings, r =>
-                Fields.Select((name, i) => Math.Abs((float)device[name] - r[i]) < 0.001).All(ok => ok)
+                Enumerable.Range(0, Fields.Length).All(i => Math.Abs((float)device[Fields[i]] - r[i]) < 0.001)
                 && (bool)device["button"] == (r[14] == 1));
             float voltage = (float)device["voltage"];
             Assert.InRange(voltage, 1.19f, 1.21f);
