@@ -23,9 +23,10 @@ namespace EVVETIA
         public static bool isConnect = false;
         /// <summary>
         /// Filled by the accept thread and pruned by both client threads when a socket turns out to
-        /// be closed.
+        /// be closed. The three threads change it at once, so every call on it is synchronized, the
+        /// client threads walk a copy and remove by socket.
         /// </summary>
-        public static ArrayList socketList = new ArrayList();
+        public static ArrayList socketList = ArrayList.Synchronized(new ArrayList());
         public static bool button;
         //  加速規  //
         public static float accX;
@@ -204,14 +205,13 @@ namespace EVVETIA
                     continue;
                 }
 
-                for (int i = 0; i < socketList.Count; i++)
+                foreach (Socket socket in socketList.ToArray())
                 {
-                    Socket socket = (Socket)socketList[i];
                     // Sockets that fail the probe are closed and removed here.
                     if (!IsSocketConnected(socket))
                     {
                         socket.Close();
-                        socketList.RemoveAt(i);
+                        socketList.Remove(socket);
                         continue;
                     }
 
@@ -252,13 +252,12 @@ namespace EVVETIA
                     continue;
                 }
 
-                for (int i = 0; i < socketList.Count; i++)
+                foreach (Socket socket in socketList.ToArray())
                 {
-                    Socket socket = (Socket)socketList[i];
                     if (IsSocketConnected(socket) == false || socket.Connected == false)
                     {
                         socket.Close();
-                        socketList.RemoveAt(i);
+                        socketList.Remove(socket);
                         continue;
                     }
 
@@ -314,7 +313,7 @@ namespace EVVETIA
                         // An IOException while reading closes and removes the client.
                         Console.WriteLine("遠端主機關閉連線 : " + ex.ToString());
                         socket.Close();
-                        socketList.RemoveAt(i);
+                        socketList.Remove(socket);
                         continue;
                     }
                 }
