@@ -10,6 +10,7 @@ using System.Collections;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using HidSharp;
 
@@ -27,6 +28,11 @@ namespace EVVETIA
         /// client threads walk a copy and remove by socket.
         /// </summary>
         public static ArrayList socketList = ArrayList.Synchronized(new ArrayList());
+        /// <summary>
+        /// One reader per client for the socket's life, so lines that came in with an earlier one
+        /// stay buffered for the next pass.
+        /// </summary>
+        static ConditionalWeakTable<Socket, StreamReader> readers = new ConditionalWeakTable<Socket, StreamReader>();
         public static bool button;
         //  加速規  //
         public static float accX;
@@ -268,7 +274,7 @@ namespace EVVETIA
                         {
                             stream = new NetworkStream(socket);
                         }
-                        StreamReader reader = new StreamReader(stream);
+                        StreamReader reader = readers.GetValue(socket, s => new StreamReader(stream));
                         StreamWriter writer = new StreamWriter(stream);
 
                         writer.AutoFlush = true;

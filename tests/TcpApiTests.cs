@@ -7,7 +7,7 @@ namespace EVVETIA.Tests
     public class TcpApiTests
     {
         [Fact]
-        public void StreamStartsAfterApiVersion01AndBadJsonGetsTheErrorReply()
+        public void StreamStartsAfterApiVersion01AndEachBadJsonLineGetsTheErrorReply()
         {
             Server.EnsureStreaming();
             using (Client reset = new Client())
@@ -19,7 +19,9 @@ namespace EVVETIA.Tests
             {
                 Assert.True(client.Quiet(500));
 
-                client.Send("not json");
+                // Two lines in one write get a reply each.
+                client.Send("not json\nnot json");
+                Assert.Equal("{\"result_message\":\"Unknow Error\",\"result_code\":1}", client.Read().ToString(Newtonsoft.Json.Formatting.None));
                 Assert.Equal("{\"result_message\":\"Unknow Error\",\"result_code\":1}", client.Read().ToString(Newtonsoft.Json.Formatting.None));
                 Assert.True(client.Quiet(300));
 
