@@ -316,7 +316,14 @@ namespace EVVETIA
                     }
                     catch (IOException ex)
                     {
-                        // An IOException while reading closes and removes the client.
+                        // WouldBlock (10035) only means the send thread's probe had blocking off as
+                        // this read began, so the client stays; any other IOException while reading
+                        // closes and removes it.
+                        SocketException socketError = ex.InnerException as SocketException;
+                        if (socketError != null && socketError.NativeErrorCode.Equals(10035))
+                        {
+                            continue;
+                        }
                         Console.WriteLine("遠端主機關閉連線 : " + ex.ToString());
                         socket.Close();
                         socketList.Remove(socket);
