@@ -449,6 +449,11 @@ namespace EVVETIA
                                     checkCode += data[index + i];
                                 }
 
+                                // A frame whose byte sum differs from its last byte is dropped.
+                                if(checkCode != nowCheckCode) {
+                                    continue;
+                                }
+
                                 //獲取產品代號
                                 USBServer.productL = data[index + 4];
                                 USBServer.productS = data[index + 5];

@@ -52,10 +52,12 @@ namespace EVVETIA.Tests
             }
         }
 
-        [Fact]
-        public void V1_8FrameWithBadChecksumIsNotPublished()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void FrameWithBadChecksumIsNotPublished(bool v1_10)
         {
-            SimulatedReceiver receiver = SimulatedReceiver.V1_8(true);
+            SimulatedReceiver receiver = v1_10 ? SimulatedReceiver.V1_10(true) : SimulatedReceiver.V1_8(true);
             Server.Plug(receiver);
 
             using (Client client = new Client())
