@@ -143,7 +143,7 @@ namespace EVVETIA
                     Form1.Println("RunDevicePacket() : Run...");
 
                     // V1.8 : Angel Wings
-                    hidDevice = list.GetHidDeviceOrNull(1314, 5200);
+                    hidDevice = list.GetHidDeviceOrNull(0x1314, 0x5200);
                     if (hidDevice != null)
                     {
                         isFindOBVALORDevice = true;

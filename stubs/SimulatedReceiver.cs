@@ -1,7 +1,7 @@
 /*
  * Stand-in for the USB HID receiver and the wearable sensor paired through it; there is no such
  * device on these machines. Written from what the two drivers send and expect:
- * - v1.8 (vendor 1314, product 5200): 65-byte reports, payload from byte 1, its length in byte 64.
+ * - v1.8 (vendor 0x1314, product 0x5200): 65-byte reports, payload from byte 1, its length in byte 64.
  *   While nothing else is waiting it sends an all-zero report every 20 ms.
  * - v1.10 (vendor 0x1314, product 0x5201): 33-byte reports, payload length in byte 1, payload from
  *   byte 2. It sends nothing while nothing is waiting, so reads time out.
@@ -292,12 +292,12 @@ namespace EVVETIA.Stubs
 
         public override int VendorID
         {
-            get { return v1_10 ? 0x1314 : 1314; }
+            get { return 0x1314; }
         }
 
         public override int ProductID
         {
-            get { return v1_10 ? 0x5201 : 5200; }
+            get { return v1_10 ? 0x5201 : 0x5200; }
         }
 
         public override int ReleaseNumberBcd
