@@ -33,8 +33,8 @@ namespace EVVETIA
         BlockingCollection<byte> sensorData = new BlockingCollection<byte>();
         HidDevice hidDevice;
         /// <summary>
-        /// Starts true and is cleared only by ReadThread when a read fails; Run checks it at the
-        /// top of each loop pass.
+        /// Raised by AutoConnectToAngelWings for each session and cleared only by ReadThread when a
+        /// read fails; Run checks it at the top of each loop pass.
         /// </summary>
         bool isConnect = true;
         bool isDisconnected = false;
@@ -320,6 +320,10 @@ namespace EVVETIA
         /// </summary>
         public void AutoConnectToAngelWings() {
             HidDeviceCheck();
+            // The server keeps this driver across passes, so each session starts with the flag up
+            // and a new queue; the last session's reader cleared the one and completed the other.
+            isConnect = true;
+            sensorData = new BlockingCollection<byte>();
 
             // Loops only while scanning or connecting fails; both branches return after Run ends,
             // so the caller decides whether to reconnect.

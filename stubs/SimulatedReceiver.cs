@@ -109,6 +109,17 @@ namespace EVVETIA.Stubs
             }
         }
 
+        /// <summary>
+        /// The sensor stops sending, as when it is switched off, until the start frame comes again.
+        /// </summary>
+        public void StopStreaming()
+        {
+            lock (this)
+            {
+                streaming = false;
+            }
+        }
+
         internal int Read(byte[] buffer, int offset, int count, int timeout)
         {
             DateTime deadline = DateTime.UtcNow.AddMilliseconds(timeout < 0 ? int.MaxValue : timeout);

@@ -77,7 +77,7 @@ namespace EVVETIA.Tests
         }
 
         [Fact]
-        public void V1_10StreamingReceiverIsJoinedAndItsReadingsArePublished()
+        public void V1_10StreamingReceiverIsJoinedAndJoinedAgainAfterItStopsSending()
         {
             SimulatedReceiver receiver = SimulatedReceiver.V1_10(true);
             Server.Plug(receiver);
@@ -87,6 +87,21 @@ namespace EVVETIA.Tests
             {
                 client.SetApiVersion(0, 1);
                 AssertFromReadings(client.ReadDevice());
+            }
+
+            // The reader times out, the receiver is paired again and its frames are decoded again.
+            receiver.StopStreaming();
+            DateTime deadline = DateTime.UtcNow.AddSeconds(60);
+            while (!receiver.Commands.Contains("AT+EXITCMD"))
+            {
+                Assert.True(DateTime.UtcNow < deadline, "the program never paired the receiver again");
+                Thread.Sleep(50);
+            }
+            USBServer.usbJSON = null;
+            while (USBServer.usbJSON == null)
+            {
+                Assert.True(DateTime.UtcNow < deadline, "no frame was decoded after pairing again");
+                Thread.Sleep(50);
             }
         }
     }
