@@ -540,7 +540,7 @@ namespace EVVETIA
                     byte data_0 = readData[idx];
                     byte data_1 = readData[idx + 1];
                     byte data_2 = readData[idx + 2];
-                    if (data_0 == 0x87 || data_1 == 0xAA || data_2 == 0xAA)
+                    if (data_0 == 0x55 && data_1 == 0xAA && data_2 == 0xAA)
                     {
                         #endregion
 
