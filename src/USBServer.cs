@@ -117,10 +117,10 @@ namespace EVVETIA
 
         /// <summary>
         /// Polls once a second. The first ID pair gets a fresh v1.8 driver, run to completion on
-        /// this thread: Run blocks until the link drops, then the stream is closed and the next
-        /// pass rescans. The second pair keeps one v1.10 driver across passes and calls its
-        /// AutoConnectToAngelWings on every pass. An exception closes that driver, so the next pass
-        /// builds a new one.
+        /// this thread: Run blocks until the link drops, or a step throws, then the stream is closed
+        /// and the next pass rescans. The second pair keeps one v1.10 driver across passes and calls
+        /// its AutoConnectToAngelWings on every pass. An exception, or a pass that finds no
+        /// receiver, closes that driver, so the next pass builds a new one.
         /// </summary>
         private void RunDevicePacket()
         {
@@ -150,13 +150,19 @@ namespace EVVETIA
                         usbVer = "v1.8";
                         drv_AW_V1_8 = new USBDriver_AngelWingsV1_8();
                         drv_AW_V1_8.SetHidDevice(hidDevice);
-                        drv_AW_V1_8.Open();
-                        drv_AW_V1_8.AutoConnectToAngelWings();
-                        drv_AW_V1_8.Start();
-                        isOpen = true;
-                        // Blocks here for the whole session.
-                        drv_AW_V1_8.Run();
-                        drv_AW_V1_8.Close();
+                        try
+                        {
+                            drv_AW_V1_8.Open();
+                            drv_AW_V1_8.AutoConnectToAngelWings();
+                            drv_AW_V1_8.Start();
+                            isOpen = true;
+                            // Blocks here for the whole session.
+                            drv_AW_V1_8.Run();
+                        }
+                        finally
+                        {
+                            drv_AW_V1_8.Close();
+                        }
                     }
                     else if ((hidDevice = list.GetHidDeviceOrNull(0x1314, 0x5201)) != null)
                     {
@@ -189,6 +195,11 @@ namespace EVVETIA
                     {
                         // Not FindOBVALORDevice
                         isFindOBVALORDevice = false;
+                        if (drv_AW_V1_10 != null)
+                        {
+                            drv_AW_V1_10.Close();
+                            drv_AW_V1_10 = null;
+                        }
                     }
                 }
                 catch
