@@ -24,8 +24,8 @@ namespace EVVETIA
         public static bool isConnect = false;
         /// <summary>
         /// Filled by the accept thread and pruned by both client threads when a socket turns out to
-        /// be closed. The three threads change it at once, so every call on it is synchronized, the
-        /// client threads walk a copy and remove by socket.
+        /// be closed. The three threads change it at once, so every call on it is synchronized, and
+        /// the client threads walk a copy and remove by socket.
         /// </summary>
         public static ArrayList socketList = ArrayList.Synchronized(new ArrayList());
         /// <summary>
