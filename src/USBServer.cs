@@ -331,7 +331,7 @@ namespace EVVETIA
                         // this read began, so the client stays; any other IOException while reading
                         // closes and removes it.
                         SocketException socketError = ex.InnerException as SocketException;
-                        if (socketError != null && socketError.NativeErrorCode.Equals(10035))
+                        if (socketError != null && socketError.SocketErrorCode == SocketError.WouldBlock)
                         {
                             continue;
                         }
@@ -358,29 +358,29 @@ namespace EVVETIA
             {
                 try
                 {
-                    bool part1 = true;
+                    bool isConnected = true;
                     bool originalBlockingState = client.Blocking;
                     try
                     {
                         byte[] tmp = new byte[1];
                         client.Blocking = false;
                         client.Send(tmp, 0, SocketFlags.None);
-                        part1 = true;
+                        isConnected = true;
                     }
                     catch (SocketException e)
                     {
                         // 产生 10035 == WouldBlock 僅為 Warring 並非 Error
                         // 因為 non-blocking 在傳送端會有緩衝區的problem，尚未傳送完畢則會產生此消息 , 因此這邊將實做 if 判斷式判定為伺服器端尚有連接
-                        if (e.NativeErrorCode.Equals(10035))
-                            part1 = true;
+                        if (e.SocketErrorCode == SocketError.WouldBlock)
+                            isConnected = true;
                         else
-                            part1 = false;
+                            isConnected = false;
                     }
                     finally
                     {
                         client.Blocking = originalBlockingState;
                     }
-                    return part1;
+                    return isConnected;
                 }
                 catch (ObjectDisposedException)
                 {
