@@ -314,7 +314,7 @@ namespace EVVETIA
                     byte serialNumber0 = (byte)deviceStream.ReadByte();
 
                     // Big-endian; for example, bytes 0x00, 0x00, 0x01, 0x02 give 258.
-                    UInt32 serialNumber = (UInt32)(((serialNumber3 << 24) | (serialNumber2 << 16) | (serialNumber1 << 8) | serialNumber0));
+                    UInt32 serialNumber = (UInt32)((serialNumber3 << 24) | (serialNumber2 << 16) | (serialNumber1 << 8) | serialNumber0);
 
                     Console.WriteLine("封包大小 : " + packetSize);
                     Console.WriteLine("產品大分類 : " + type1);
@@ -440,7 +440,6 @@ namespace EVVETIA
         /// </summary>
         private byte[] ToHIDByte(string s)
         {
-            byte[] k = new byte[65];
             byte[] sData = Encoding.ASCII.GetBytes(s);
             if (sData.Length > 63)
             {
@@ -629,9 +628,9 @@ namespace EVVETIA
                             magX = (short)((readData[idx + 19] << 8) | readData[idx + 18]);
                             magY = (short)((readData[idx + 21] << 8) | readData[idx + 20]);
                             magZ = (short)((readData[idx + 23] << 8) | readData[idx + 22]);
-                            USBServer.magX = (float)magX * 0.15f;
-                            USBServer.magY = (float)magY * 0.15f;
-                            USBServer.magZ = (float)magZ * 0.15f;
+                            USBServer.magX = magX * 0.15f;
+                            USBServer.magY = magY * 0.15f;
+                            USBServer.magZ = magZ * 0.15f;
 
                             // Force (f1 ~ f6)
                             USBServer.force1 = 1.0f - (float)readData[idx + 26] / 255;
@@ -653,7 +652,7 @@ namespace EVVETIA
                             USBServer.voltagePercent = (int)(((USBServer.voltage > 0.8 ? (USBServer.voltage > 1.5 ? 1.5 : USBServer.voltage) : 0.8) - 0.8) / 0.7 * 100);
 
                             // Only the exact value 0x01 counts as pressed.
-                            USBServer.button = (readData[idx + 38] == 0x01) ? true : false;
+                            USBServer.button = readData[idx + 38] == 0x01;
 
                             // 生成 JSON Data
                             JSONObject jsonRoot = new JSONObject();
